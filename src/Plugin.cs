@@ -1252,6 +1252,63 @@ namespace MistPractice
             return val;
         }
 
+        static void DoorPanel(Room room, Plan p)
+        {
+            // -1 leaves the player's own value; ValidPlan allows scores of 0 to 8.
+            p.Score = Step(T("Score on entry", "进房分数"), p.Score, -1, 8);
+            p.Wrong = Step(T("Wrong exits on entry", "进房连续错门"), p.Wrong, -1, 8);
+            p.Rest = Step(T("Crossing entered (1 = yes)", "已进中途长廊（1 = 是）"), p.Rest, -1, 1);
+            p.ApplyProgressOnTraversal = GUILayout.Toggle(
+                p.ApplyProgressOnTraversal,
+                T("Apply progress on every entry, not only on a warp or a DebugMod load",
+                    "每次进房都应用进度，不只在传送或 DebugMod 读档时"));
+            p.FixedDoors = GUILayout.Toggle(p.FixedDoors, T("Fixed correct exits", "指定正确出口"));
+            if (p.FixedDoors)
+            {
+                GUILayout.Label(AllowsJuggling
+                    ? T("Correct exits", "正确出口")
+                    : T("Correct exit (without room juggling only the first one counts)",
+                        "正确出口（不支持切房技巧时只有第一个生效）"));
+                GUILayout.BeginHorizontal();
+                // Toggled gates are appended, so the list keeps the order they were chosen in.
+                foreach (string gate in room.Gates)
+                {
+                    bool old = p.Correct.Contains(gate);
+                    if (GUILayout.Toggle(old, gate) != old)
+                    {
+                        if (old) p.Correct.Remove(gate);
+                        else p.Correct.Add(gate);
+                    }
+                }
+                GUILayout.EndHorizontal();
+                GUILayout.Label(T("Correct exits lead to", "正确出口通往"));
+                p.Destination = SceneSelect(
+                    p.Destination,
+                    Catalog.Rooms.Select(r => r.Name).Concat(new[] { Doors.Cross, Doors.Hall }),
+                    T("Game's choice", "由游戏决定"));
+            }
+            // Doors.BackLink reads these only with room juggling.
+            if (!AllowsJuggling) return;
+            GUILayout.Label(T("Return exit leads to", "回走门通往"));
+            p.BackRoom = SceneSelect(
+                p.BackRoom,
+                Catalog.Rooms.Where(r => r != room).Select(r => r.Name),
+                T("First room with a facing gate", "首个有相接入口的房间"));
+            Room back = Catalog.Find(p.BackRoom);
+            if (back != null) p.BackGate = GateSelect(p.BackGate, back.Gates);
+        }
+
+        static string SceneSelect(string current, IEnumerable<string> scenes, string none)
+        {
+            // Index 0 is the empty choice; an unknown current scene shows and returns it.
+            string[] names = new[] { "" }.Concat(scenes).ToArray();
+            int chosen = GUILayout.SelectionGrid(
+                Math.Max(0, Array.IndexOf(names, current)),
+                names.Select(n => n.Length == 0 ? none : SceneLabel(n)).ToArray(),
+                4);
+            return names[chosen];
+        }
+
         void SpawnPanel(Room room, Plan p, int cat)
         {
             Choice choice = p.Spawn[cat];

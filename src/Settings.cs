@@ -12,13 +12,13 @@ namespace MistPractice
         public List<int> Points = new List<int>();
 
         /// <summary>
-        /// Default gives null, meaning no override. Fixed drops out-of-range and repeated points
+        /// Native gives null, meaning no override. Fixed drops out-of-range and repeated points
         /// but keeps their order. Otherwise a partial shuffle takes Count distinct indices: length
         /// 5 with Count 7 yields all 5, and Count -1 yields an empty array.
         /// </summary>
         public int[] Resolve(int length, System.Random rng)
         {
-            if (Mode == PickMode.Default) return null;
+            if (Mode == PickMode.Native) return null;
             if (Mode == PickMode.Fixed)
                 return Points.Where(n => n >= 0 && n < length).Distinct().ToArray();
             var available = Enumerable.Range(0, length).ToArray();
