@@ -48,11 +48,29 @@ namespace MistPractice.Tests
             return Plugin.Current();
         }
 
+        /// <summary>The room as the player finds it: links, correct exits, spawned clones and every active object.</summary>
+        public static string RoomState()
+        {
+            Scene scene = SceneManager.GetActiveScene();
+            GameObject[] roots = scene.GetRootGameObjects();
+            return string.Join(",", TransitionPoint.TransitionPoints.Where(t => t && t.gameObject.scene == scene)
+                .Select(t => t.name + ">" + t.targetScene + "/" + t.entryPoint)
+                .Concat(MazeController.NewestInstance.EnumerateCorrectDoors().Select(t => "correct " + t.name))
+                .Concat(roots.Where(r => r.name.EndsWith("(Clone)")).Select(r => r.name + " " + r.transform.position.x))
+                .Concat(roots.SelectMany(r => r.GetComponentsInChildren<Transform>(false)).Select(t => t.name)));
+        }
+
         public static GameObject[] Roots(string name) =>
             SceneManager.GetActiveScene().GetRootGameObjects().Where(o => o.name == name).ToArray();
 
         public static TransitionPoint Gate(string name) =>
             TransitionPoint.TransitionPoints.Single(t => t && t.name == name && t.gameObject.scene == SceneManager.GetActiveScene());
+
+        public static Breakable Spool(string name) => SceneManager.GetActiveScene().GetRootGameObjects()
+            .SelectMany(r => r.GetComponentsInChildren<Breakable>(true)).Single(b => b.name == name);
+
+        public static GameObject Find(string path) => SceneManager.GetActiveScene().GetRootGameObjects()
+            .SelectMany(r => r.GetComponentsInChildren<Transform>(true)).Single(t => Catalog.PathOf(t) == path).gameObject;
 
         public void Dispose()
         {
