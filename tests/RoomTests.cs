@@ -12,15 +12,12 @@ namespace MistPractice.Tests
 {
     public class RoomTests
     {
-        static Plan Spawns(PickMode mode, params int[] points)
+        internal static Plan Spawns(PickMode mode, params int[] points)
         {
             var plan = new Plan();
             foreach (Choice c in plan.Spawn) { c.Mode = mode; c.Points.AddRange(points); c.Count = points.Length; }
             return plan;
         }
-
-        static (string, string) Link(string gate) => (Gate(gate).targetScene, Gate(gate).entryPoint);
-        static string[] Correct() => MazeController.NewestInstance.EnumerateCorrectDoors().Select(g => g.name).ToArray();
 
         [Fact]
         public void VanillaVisitKeepsTheGamesDrawsAndLinks()
@@ -93,12 +90,6 @@ namespace MistPractice.Tests
             Assert.Empty(Roots("Silkfly Mistmaze(Clone)").Concat(Roots("Wraith(Clone)")));
             Transform none = Roots("Trap Sets")[0].transform;
             Assert.DoesNotContain(Enumerable.Range(0, none.childCount).Select(none.GetChild), t => t.gameObject.activeSelf);
-        }
-
-        static bool[] Children(string path)
-        {
-            Transform group = Find(path).transform;
-            return Enumerable.Range(0, group.childCount).Select(i => group.GetChild(i).gameObject.activeSelf).ToArray();
         }
 
         static (bool, bool, int) Silk(string spool)

@@ -38,10 +38,10 @@ namespace MistPractice.Tests
 
         public string Screen() => Run("screen");
 
-        /// <summary>A save loaded and practice on, then the room entered with this plan for it.</summary>
+        /// <summary>A save loaded (unless one is) and practice on, then the room entered with this plan for it.</summary>
         public Visit Enter(string room, Plan plan = null, string gate = "left1", bool practice = true)
         {
-            Run("load", "frame");
+            if (PlayerData.instance == null) Run("load", "frame");
             if (plan != null) Plugin.Instance.Plans[room] = plan;
             if (practice) Run("keys LeftControl F7", "click Enable practice", "keys LeftControl F7");
             Run("enter " + room + " " + gate, "frame");
@@ -71,6 +71,15 @@ namespace MistPractice.Tests
 
         public static GameObject Find(string path) => SceneManager.GetActiveScene().GetRootGameObjects()
             .SelectMany(r => r.GetComponentsInChildren<Transform>(true)).Single(t => Catalog.PathOf(t) == path).gameObject;
+
+        public static bool[] Children(string path)
+        {
+            Transform group = Find(path).transform;
+            return Enumerable.Range(0, group.childCount).Select(i => group.GetChild(i).gameObject.activeSelf).ToArray();
+        }
+
+        public static (string, string) Link(string gate) => (Gate(gate).targetScene, Gate(gate).entryPoint);
+        public static string[] Correct() => MazeController.NewestInstance.EnumerateCorrectDoors().Select(g => g.name).ToArray();
 
         public void Dispose()
         {
