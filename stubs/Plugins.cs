@@ -1,4 +1,4 @@
-// Stand-ins for the other plug-ins (DebugMod's savestates, QuickWarp, the configuration manager) and for the one
+// Stand-ins for the other plug-ins (DebugMod's savestates of the scene and the player's data, QuickWarp, the configuration manager) and for the one
 // member src calls that Lib.Harmony lacks.
 using System;
 using System.Collections;
@@ -9,6 +9,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using DebugMod.SaveStates;
 using HarmonyLib;
+using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -51,6 +52,7 @@ namespace DebugMod.SaveStates
         public static event Action<SaveState> OnSave, BeforeLoad, AfterLoad;
         public static SaveState loadingSavestate;
         public readonly SaveStateData data = new SaveStateData();
+        string playerData;
 
         public sealed class SaveStateData
         {
@@ -64,6 +66,7 @@ namespace DebugMod.SaveStates
         {
             var state = new SaveState();
             state.data.saveScene = SceneManager.GetActiveScene().name;
+            state.playerData = JsonConvert.SerializeObject(PlayerData.instance);
             OnSave?.Invoke(state);
             return state;
         }
@@ -72,6 +75,7 @@ namespace DebugMod.SaveStates
         {
             BeforeLoad?.Invoke(this);
             loadingSavestate = this;
+            PlayerData.instance = JsonConvert.DeserializeObject<PlayerData>(playerData);
             GameManager.instance.BeginSceneTransition(new DebugModSaveStateSceneLoadInfo { SceneName = data.saveScene, EntryGateName = "dreamGate" });
             while (GameManager.instance.IsInSceneTransition) yield return null;
             AfterLoad?.Invoke(this);
