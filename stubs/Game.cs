@@ -305,7 +305,8 @@ internal static class MistWorld
     static GameObject Group(string name, Transform parent, GroupData group)
     {
         GameObject obj = Make(name, parent, active: false);
-        foreach (SpotData child in group.Children) Make(child.Name, obj.transform, child.X, child.Y);
+        // Each variant is a trap with its hitbox, a trigger that isn't solid terrain.
+        foreach (SpotData child in group.Children) Make(child.Name, obj.transform, child.X, child.Y).AddComponent<Collider2D>().isTrigger = true;
         obj.AddComponent<ActivateRandomChildren>();
         return obj;
     }
