@@ -85,6 +85,8 @@ namespace MistPractice.Tests
         {
             host.Quit();
             Directory.Delete(folder, true);
+            // An exception in any Unity message is logged as an error and must not pass unseen.
+            Assert.DoesNotContain("[Error", Log);
         }
     }
 }
