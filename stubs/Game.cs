@@ -187,7 +187,7 @@ public sealed class ActivateRandomChildren : MonoBehaviour
     void OnEnable()
     {
         System.Random random = GameManager.instance.SceneSeededRandom;
-        Transform[] children = Enumerable.Range(0, transform.childCount).Select(transform.GetChild).ToArray();
+        Transform[] children = transform.children.ToArray();
         foreach (Transform child in children) child.gameObject.SetActive(false);
         int amount = random.Next(amountMin, amountMax + 1);
         for (int i = 0; i < amount && children.Length > 0; i++)
@@ -295,7 +295,7 @@ internal static class MistWorld
         Transform parent = null;
         foreach (string part in path.Split('/'))
         {
-            Transform[] level = parent ? Enumerable.Range(0, parent.childCount).Select(parent.GetChild).ToArray()
+            Transform[] level = parent ? parent.children.ToArray()
                 : SceneManager.GetActiveScene().GetRootGameObjects().Select(o => o.transform).ToArray();
             parent = level.FirstOrDefault(t => t.name == part) ?? Make(part, parent).transform;
         }

@@ -92,7 +92,7 @@ namespace HutongGames.PlayMaker.Actions
             // The previous result, as the patches left it, is the one that was used.
             if (StoreResult.Value) taken.Add(StoreResult.Value);
             Transform parent = gameObject.Value.transform;
-            GameObject[] free = Enumerable.Range(0, parent.childCount).Select(i => parent.GetChild(i).gameObject)
+            GameObject[] free = parent.children.Select(t => t.gameObject)
                 .Where(o => !taken.Contains(o)).ToArray();
             StoreResult.Value = free.Length == 0 ? null : free[GameManager.instance.SceneSeededRandom.Next(free.Length)];
         }
@@ -106,7 +106,7 @@ namespace HutongGames.PlayMaker.Actions
         public override void OnEnter()
         {
             Transform parent = gameObject.Value.transform;
-            foreach (Transform child in Enumerable.Range(0, parent.childCount).Select(parent.GetChild).ToArray())
+            foreach (Transform child in parent.children.ToArray())
                 child.gameObject.SetActive(true);
         }
     }
