@@ -169,10 +169,10 @@ namespace MistPractice
 
         private void DrawCurrentRoom()
         {
-            // Only a repaint, or the very first call, rebuilds the list. Layout and input events
-            // reuse the list built at the last repaint, so the room state is read once per frame
-            // and not once per IMGUI event.
-            if (Event.current.type == EventType.Repaint || currentRoomSections == null)
+            // Only a layout, or the very first call, rebuilds the list. Layout runs first in each
+            // frame, so the repaint and input events after it draw the same controls, and the room
+            // state is read once per frame and not once per IMGUI event.
+            if (Event.current.type == EventType.Layout || currentRoomSections == null)
                 currentRoomSections = ReadCurrentRoom();
 
             GUIStyle label = new GUIStyle(GUI.skin.label) { wordWrap = true };

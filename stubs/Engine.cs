@@ -329,14 +329,16 @@ namespace UnityEngine
             .SelectMany(s => s.Roots.ToArray()).SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(false))
             .Where(b => b && b.enabled).ToArray();
 
-        /// <summary>One frame: Start where due, Update, OnGUI, LateUpdate, then one step of each coroutine.</summary>
+        /// <summary>One frame: Start where due, Update, OnGUI (Layout, then Repaint), LateUpdate, then one step of each coroutine.</summary>
         public static void Frame()
         {
             Time.unscaledTime += 0.1f;
             foreach (MonoBehaviour b in Live().Where(b => !b.started)) { b.started = true; Send(b, "Start"); }
             foreach (MonoBehaviour b in Live()) if (b) Send(b, "Update");
             GuiRecorder.BeginFrame();
-            foreach (MonoBehaviour b in Live()) if (b) Send(b, "OnGUI");
+            foreach (MonoBehaviour b in Live())
+                foreach (EventType pass in new[] { EventType.Layout, EventType.Repaint })
+                    if (b) { GuiRecorder.BeginPass(pass); Send(b, "OnGUI"); }
             GuiRecorder.EndFrame();
             foreach (MonoBehaviour b in Live()) if (b) Send(b, "LateUpdate");
             foreach (var routine in Routines.ToArray())

@@ -10,9 +10,9 @@ namespace UnityEngine
 
     public sealed class Event
     {
-        /// <summary>One OnGUI pass a frame, which draws and takes the click at once.</summary>
+        /// <summary>Two OnGUI passes a frame: Layout counts the controls, then Repaint draws them and takes the click.</summary>
         public static Event current { get; } = new Event();
-        public EventType type => EventType.Repaint;
+        public EventType type { get; internal set; } = EventType.Repaint;
     }
 
     public enum FontStyle { Normal, Bold }
@@ -38,7 +38,8 @@ namespace UnityEngine
     {
         static readonly StringBuilder frame = new StringBuilder();
         static List<string> row;
-        static int depth, seen, wantedIndex;
+        static int depth, seen, wantedIndex, laidOut, placed;
+        static bool clicked;
         static string wanted;
         public static string Text { get; private set; } = "";
         /// <summary>True when the last frame had no control for the click asked for.</summary>
@@ -47,15 +48,24 @@ namespace UnityEngine
         public static void Click(string text, int n = 1) { wanted = text; wantedIndex = n; seen = 0; }
         internal static void BeginFrame() { frame.Clear(); depth = 0; }
         internal static void EndFrame() { Text = frame.ToString(); Missed = wanted != null; wanted = null; }
-        internal static void Write(string text) { if (depth > 0) row.Add(text); else frame.AppendLine(text); }
+        internal static void BeginPass(EventType type) { Event.current.type = type; depth = placed = 0; clicked = false; if (type == EventType.Layout) laidOut = 0; }
+
+        internal static void Write(string text)
+        {
+            if (Event.current.type == EventType.Layout) { laidOut++; return; }
+            // As in Unity, a Repaint may not place more controls than its Layout pass counted, unless a click changed them.
+            if (++placed > laidOut && !clicked)
+                throw new System.ArgumentException("Getting control " + (placed - 1) + "'s position in a group with only " + laidOut + " controls when doing Repaint");
+            if (depth > 0) row.Add(text); else frame.AppendLine(text);
+        }
         internal static void BeginRow() { if (depth++ == 0) row = new List<string>(); }
-        internal static void EndRow() { if (--depth == 0) frame.AppendLine(string.Join("   ", row)); }
+        internal static void EndRow() { if (--depth == 0 && Event.current.type == EventType.Repaint) frame.AppendLine(string.Join("   ", row)); }
 
         internal static bool Hit(string text)
         {
-            if (wanted == null || text != wanted || ++seen < wantedIndex) return false;
+            if (Event.current.type == EventType.Layout || wanted == null || text != wanted || ++seen < wantedIndex) return false;
             wanted = null;
-            return true;
+            return clicked = true;
         }
     }
 

@@ -124,6 +124,8 @@ namespace MistPractice.Tests
         {
             using var s = new Session();
             Assert.Contains("Outside The Mist", s.Run("keys LeftControl F7", "click Current room", "screen"));
+            // The open page follows the room into the Mist without a layout error (the session checks the log).
+            Assert.Contains("Vanilla visit", s.Run("load", "frame", "enter Dust_Maze_03 left1", "frame", "screen"));
         }
     }
 }
