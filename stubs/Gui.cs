@@ -46,7 +46,7 @@ namespace UnityEngine
         public static bool Missed { get; private set; }
 
         public static void Click(string text, int n = 1) { wanted = text; wantedIndex = n; seen = 0; }
-        internal static void BeginFrame() { frame.Clear(); depth = 0; }
+        internal static void BeginFrame() => frame.Clear();
         internal static void EndFrame() { Text = frame.ToString(); Missed = wanted != null; wanted = null; }
         internal static void BeginPass(EventType type) { Event.current.type = type; depth = placed = 0; clicked = false; if (type == EventType.Layout) laidOut = 0; }
 
