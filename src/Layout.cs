@@ -14,7 +14,7 @@ namespace MistPractice
     public sealed class Layout
     {
         public int Version = 1;
-        public string GameVersion = "1.0.28324";
+        public string GameVersion = Plugin.OriginalGameVersion;
         public string Room;
         public List<int>[] Spawn = { new List<int>(), new List<int>(), new List<int>() };
         public Dictionary<string, int> Variants = new Dictionary<string, int>();

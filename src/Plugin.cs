@@ -224,7 +224,7 @@ namespace MistPractice
             RoomSection setup = new RoomSection(SceneLabel(scene.name) + "  ·  " + scene.name);
             // The cleared room is reported as set up even when no generation has been observed for
             // it.
-            if (observation.Populated || scene.name == "Dust_Maze_08_completed")
+            if (observation.Populated || scene.name == RoomObservation.Completed)
                 setup.Lines.Add(visit == null
                     ? T("Vanilla visit", "原版布置")
                     : visit.Replay != null
@@ -234,7 +234,7 @@ namespace MistPractice
                 setup.Lines.Add(T("Waiting for room generation", "等待房间生成完成"));
             sections.Add(setup);
 
-            if (player != null && scene.name != "Dust_Maze_08_completed")
+            if (player != null && scene.name != RoomObservation.Completed)
             {
                 RoomSection progress = new RoomSection(T("Progress", "计分与进度"));
                 string score = controller
@@ -490,11 +490,11 @@ namespace MistPractice
             if (room >= 0) return RoomNames[room];
             switch (name)
             {
-                case "Dust_Maze_09_entrance":
+                case RoomObservation.Entrance:
                     return T("Mist Entrance", "入口长廊");
-                case "Dust_Maze_crossing": return T("Crossing", "中途长廊");
-                case "Dust_Maze_Last_Hall": return T("Last Hall", "出口长廊");
-                case "Dust_Maze_08_completed": return T("Cleared Mist", "迷瘴消散后的房间");
+                case Doors.Cross: return T("Crossing", "中途长廊");
+                case Doors.Hall: return T("Last Hall", "出口长廊");
+                case RoomObservation.Completed: return T("Cleared Mist", "迷瘴消散后的房间");
                 case "Dust_09": return T("Exhaust Organ", "废鸣管风琴");
                 default: return name;
             }
@@ -799,7 +799,7 @@ namespace MistPractice
         {
             Version version;
             if (!Version.TryParse(gameVersion, out version)
-                || version < new Version(1, 0, 28324))
+                || version < new Version(OriginalGameVersion))
                 throw new NotSupportedException(T(
                     "Could not determine the Mist rules for game version " + gameVersion + ".",
                     "无法识别游戏版本 " + gameVersion + " 的迷瘴规则。"));

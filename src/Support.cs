@@ -132,7 +132,7 @@ namespace MistPractice
         /// </summary>
         internal static bool IsMist(string name)
         {
-            return name == Entrance || name == "Dust_Maze_crossing" || name == "Dust_Maze_Last_Hall"
+            return name == Entrance || name == Doors.Cross || name == Doors.Hall
                 || name == Completed || Catalog.Find(name) != null;
         }
         internal static RoomObservation For(UnityEngine.SceneManagement.Scene scene)
