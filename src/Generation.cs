@@ -69,8 +69,7 @@ namespace MistPractice
         {
             Visit v = For(__instance);
             if (v == null) return true;
-            string state = __instance.State.Name;
-            int c = Visit.Category(state);
+            int c = Visit.Category(__instance.State.Name);
             if (c < 0) return true;
             GameObject pool = __instance.gameObject.Value;
             if (!pool) return true;
@@ -128,8 +127,7 @@ namespace MistPractice
         internal static void AfterPick(GetRandomChildSceneSeed __instance)
         {
             if (__instance.Fsm.Name != "mist_maze_controller") return;
-            string state = __instance.State.Name;
-            int c = Visit.Category(state);
+            int c = Visit.Category(__instance.State.Name);
             if (c < 0) return;
             Scene scene = __instance.Owner.scene;
             RoomObservation observation = RoomObservation.For(scene);

@@ -143,8 +143,7 @@ namespace MistPractice
                 if (plan.Rest >= 0) p.EnteredMazeRestScene = plan.Rest == 1;
                 if (before != p.CorrectMazeDoorsEntered)
                 {
-                    string message = v.Room.Name + " entry preset: score " + before + " → " + p.CorrectMazeDoorsEntered;
-                    Plugin.Note(message,
+                    Plugin.Note(v.Room.Name + " entry preset: score " + before + " → " + p.CorrectMazeDoorsEntered,
                         v.Room.Name + " 进房方案将分数由 " + before + " 设为 " + p.CorrectMazeDoorsEntered + "。");
                 }
             }
@@ -275,7 +274,7 @@ namespace MistPractice
         }
 
         internal static void AfterLink(MazeController __instance,
-            System.Collections.Generic.IReadOnlyList<TransitionPoint> __0, List<TransitionPoint> ___correctDoors)
+            IReadOnlyList<TransitionPoint> __0, List<TransitionPoint> ___correctDoors)
         {
             Visit v = Plugin.For(__instance.gameObject.scene);
             if (v == null) return;

@@ -1154,8 +1154,7 @@ namespace MistPractice
                 "Outside the editable maze rooms",
                 "当前未进入可编辑的迷瘴房间");
             Room active = controller
-                && Catalog.Find(controller.gameObject.scene.name) is Room scene
-                ? scene
+                ? Catalog.Find(controller.gameObject.scene.name)
                 : null;
             if (active != null && controller.IsDoorLinkComplete)
             {
