@@ -142,9 +142,9 @@ namespace MistPractice
 
         private static void ApplyPick(GetRandomChildSceneSeed action, Visit v, int c)
         {
-            GameObject appliedSelected = action.StoreResult.Value;
-            if (!appliedSelected) { v.CaptureFailed = true; return; }
-            v.BindPool(c, appliedSelected.transform.parent);
+            GameObject gamePick = action.StoreResult.Value;
+            if (!gamePick) { v.CaptureFailed = true; return; }
+            v.BindPool(c, gamePick.transform.parent);
             GameObject[] pool = v.Pools[c];
             if (pool == null) { v.CaptureFailed = true; return; }
             // The nth pick in a category takes the nth fixed index.
@@ -154,7 +154,7 @@ namespace MistPractice
                 GameObject desired = pool[v.Desired[c][ordinal]];
                 // The fixed point must share a parent with the game's pick. Otherwise the game's
                 // choice stands and capture is marked failed.
-                if (desired && desired.transform.parent == appliedSelected.transform.parent) action.StoreResult.Value = desired;
+                if (desired && desired.transform.parent == gamePick.transform.parent) action.StoreResult.Value = desired;
                 else { v.CaptureFailed = true; Plugin.Note("The selected spawn point is unavailable. Using the game's choice.", "所选点位不可用。本次沿用游戏抽到的点位。"); }
             }
             int index = Array.IndexOf(pool, action.StoreResult.Value);
