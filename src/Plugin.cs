@@ -15,8 +15,8 @@ using UnityEngine.SceneManagement;
 
 namespace MistPractice
 {
-    [BepInDependency("io.github.hk-speedrunning.debugmod", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("io.github.hk-speedrunning.quickwarp", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(DebugId, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(WarpId, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInPlugin(Id, "Mist Practice", "1.4.2")]
     public sealed partial class Plugin : BaseUnityPlugin
     {
